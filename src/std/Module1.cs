@@ -179,3 +179,15 @@ namespace b
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8D { private long data; } [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8E { private long data; } [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct type_info { private long data; }
 
 namespace b { [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct LanguageSupport { private long data; } }
+
+/// <summary>
+/// Copies and destroys each native block by its declared size.
+/// </summary>
+internal static unsafe class Module1
+{
+    internal static void lc(std.NativeBlock40A* target, std.NativeBlock40A* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeBlock40A), sizeof(std.NativeBlock40A)); }
+    internal static void ld(std.NativeBlock40A* target) { Unsafe.InitBlock(target, 0, (uint)sizeof(std.NativeBlock40A)); }
+    internal static void lk(std.NativeRecordA* target, std.NativeRecordA* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordA), sizeof(std.NativeRecordA)); }
+    internal static void lq(std.NativeRecordB* target, std.NativeRecordB* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordB), sizeof(std.NativeRecordB)); }
+    internal static void tr(std.NativeRecordC* target, std.NativeRecordC* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordC), sizeof(std.NativeRecordC)); }
+}

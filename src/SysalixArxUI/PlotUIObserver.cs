@@ -1,0 +1,9 @@
+namespace SysalixArxUI
+{
+    /// <summary>
+    /// Base class of the plot dialog's observers.
+    /// </summary>
+    public abstract class PlotUIObserver
+    {
+    }
+}
