@@ -10,13 +10,13 @@ namespace std
     /// Opaque native layout of a fixed byte size; copying and destroying are delegated to native
     /// helpers, so a byte-wise copy is not equivalent.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct NativeBlock40A { private long data; [SpecialName] public static unsafe void CopyFrom(NativeBlock40A* target, NativeBlock40A* source) { Module1.lc(target, source); } [SpecialName] public static unsafe void Destroy(NativeBlock40A* target) { Module1.ld(target); } }
+    [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct NativeBlock40A { private long data; [SpecialName] public static unsafe void CopyFrom(NativeBlock40A* target, NativeBlock40A* source) { Module1.CopyNativeBlock40A(target, source); } [SpecialName] public static unsafe void Destroy(NativeBlock40A* target) { Module1.DestroyNativeBlock40A(target); } }
     /// <summary>
     /// Copying goes through a native helper rather than a field-wise copy.
     /// </summary>
-    internal struct NativeRecordA { [SpecialName] public static unsafe void CopyFrom(NativeRecordA* target, NativeRecordA* source) { Module1.lk(target, source); } }
-    internal struct NativeRecordB { [SpecialName] public static unsafe void CopyFrom(NativeRecordB* target, NativeRecordB* source) { Module1.lq(target, source); } }
-    internal struct NativeRecordC { [SpecialName] public static unsafe void CopyFrom(NativeRecordC* target, NativeRecordC* source) { Module1.tr(target, source); } }
+    internal struct NativeRecordA { [SpecialName] public static unsafe void CopyFrom(NativeRecordA* target, NativeRecordA* source) { Module1.CopyNativeRecordA(target, source); } }
+    internal struct NativeRecordB { [SpecialName] public static unsafe void CopyFrom(NativeRecordB* target, NativeRecordB* source) { Module1.CopyNativeRecordB(target, source); } }
+    internal struct NativeRecordC { [SpecialName] public static unsafe void CopyFrom(NativeRecordC* target, NativeRecordC* source) { Module1.CopyNativeRecordC(target, source); } }
 
     // tr1
     namespace tr1
@@ -185,9 +185,9 @@ namespace b { [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct La
 /// </summary>
 internal static unsafe class Module1
 {
-    internal static void lc(std.NativeBlock40A* target, std.NativeBlock40A* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeBlock40A), sizeof(std.NativeBlock40A)); }
-    internal static void ld(std.NativeBlock40A* target) { Unsafe.InitBlock(target, 0, (uint)sizeof(std.NativeBlock40A)); }
-    internal static void lk(std.NativeRecordA* target, std.NativeRecordA* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordA), sizeof(std.NativeRecordA)); }
-    internal static void lq(std.NativeRecordB* target, std.NativeRecordB* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordB), sizeof(std.NativeRecordB)); }
-    internal static void tr(std.NativeRecordC* target, std.NativeRecordC* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordC), sizeof(std.NativeRecordC)); }
+    internal static void CopyNativeBlock40A(std.NativeBlock40A* target, std.NativeBlock40A* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeBlock40A), sizeof(std.NativeBlock40A)); }
+    internal static void DestroyNativeBlock40A(std.NativeBlock40A* target) { Unsafe.InitBlock(target, 0, (uint)sizeof(std.NativeBlock40A)); }
+    internal static void CopyNativeRecordA(std.NativeRecordA* target, std.NativeRecordA* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordA), sizeof(std.NativeRecordA)); }
+    internal static void CopyNativeRecordB(std.NativeRecordB* target, std.NativeRecordB* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordB), sizeof(std.NativeRecordB)); }
+    internal static void CopyNativeRecordC(std.NativeRecordC* target, std.NativeRecordC* source) { Buffer.MemoryCopy(source, target, sizeof(std.NativeRecordC), sizeof(std.NativeRecordC)); }
 }
