@@ -9,7 +9,7 @@ unsafe
     var handler = new PlotEventHandler();
     IntPtr observer = Marshal.AllocHGlobal(sizeof(IPlotDrawingUIObserver));
     handler.SetObserver((IPlotDrawingUIObserver*)observer);
-    b.ModuleUninitializer._ModuleUninitializer.AddHandler((source, arguments) =>
+    CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler((source, arguments) =>
     {
         handler.Dispose();
         Marshal.FreeHGlobal(observer);

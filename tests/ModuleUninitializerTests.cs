@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 public class ModuleUninitializerTests

@@ -48,7 +48,7 @@ namespace std
     [StructLayout(LayoutKind.Sequential, Size = 32)] internal struct NativeBlock32F { private long data; }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Keeps a stack of cleanup handlers and runs them all once when the domain unloads or the
@@ -178,7 +178,7 @@ namespace b
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8A { private long data; } [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8B { private long data; } [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8C { private long data; }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8D { private long data; } [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct NativeBlock8E { private long data; } [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct type_info { private long data; }
 
-namespace b { [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct LanguageSupport { private long data; } }
+namespace CrtImplementationDetails { [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct LanguageSupport { private long data; } }
 
 /// <summary>
 /// Copies and destroys each native block by its declared size.
