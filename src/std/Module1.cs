@@ -67,7 +67,6 @@ namespace CrtImplementationDetails
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
                 System.Threading.Monitor.Enter(@lock, ref lockTaken);
                 // Prepares the handler ahead of time so it can run during unload without needing
                 // further preparation.
@@ -115,17 +114,15 @@ namespace CrtImplementationDetails
         [PrePrepareMethod, SecurityCritical]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            System.Collections.IEnumerator handlers = null; IDisposable disposable = null;
             bool lockTaken = false;
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
                 // Holds the lock while running handlers, so a handler added from another thread
                 // waits until the run ends.
                 System.Threading.Monitor.Enter(@lock, ref lockTaken);
                 // Handlers are not popped, so if both events fire, each one runs again.
-                handlers = GetEnumerator();
+                System.Collections.IEnumerator handlers = GetEnumerator();
                 try
                 {
                     // An exception from one handler stops the loop and the remaining handlers do
@@ -139,8 +136,7 @@ namespace CrtImplementationDetails
                 {
                     // The enumerator is disposed if it supports IDisposable, even when a handler
                     // throws.
-                    disposable = handlers as IDisposable;
-                    if (disposable != null) disposable.Dispose();
+                    (handlers as IDisposable)?.Dispose();
                 }
             }
             finally
