@@ -11,7 +11,7 @@ public class ModuleUninitializerTests
     {
         typeof(ModuleUninitializer)
             .GetMethod("SingletonDomainUnload", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(ModuleUninitializer._ModuleUninitializer, new object?[] { null, EventArgs.Empty });
+            .Invoke(ModuleUninitializer._ModuleUninitializer, new object[] { null, EventArgs.Empty });
     }
 
     [Fact]
